@@ -4,9 +4,6 @@ using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
-using Renmeza.Torridon.Common;
-using Renmeza.Torridon.Common.Api;
-using Renmeza.Torridon.Common.Api.Commands;
 using Renmeza.Torridon;
 using Renmeza.Torridon.Devices;
 
@@ -864,7 +861,7 @@ namespace TorridonTerminal
 
         private void bStep_Click(object sender, EventArgs e)
             {
-            if (mDevice.ConnectionType != ConnectionType.Demo)
+            if (mDevice.ConnectionType != Device_ConnectionType.Demo)
                 {
                 // Stops once the execute line has moved past the last line.
                 if (mScriptExecuteLine < rtbScript.Lines.Length)
@@ -929,7 +926,7 @@ namespace TorridonTerminal
 
         private void bRun_Click(object sender, EventArgs e)
             {
-            if(mDevice.ConnectionType != ConnectionType.Demo)
+            if(mDevice.ConnectionType != Device_ConnectionType.Demo)
                 {
                 if(rtbScript.Lines.Length == 0)
                     {

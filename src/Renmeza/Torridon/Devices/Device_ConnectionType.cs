@@ -14,6 +14,7 @@ namespace Renmeza.Torridon.Devices
         /// <summary>
         /// The device is reached through another device.
         /// </summary>
-        Parent                  //Device is through another device
+        Parent,                 //Device is through another device
+        Demo                    //Demonstration device, no module behind it
     }
 }

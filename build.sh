@@ -1,0 +1,15 @@
+#!/bin/sh
+# Builds the program and its tests, installing first what a new machine lacks
+# (Debian's mono, WinForms, libgdiplus, Xvfb, gcc; NuGet packages come with the restore).
+set -e
+cd "$(dirname "$0")"
+SUDO=""; [ "$(id -u)" = 0 ] || SUDO=sudo
+NEED=""
+for p in mono-devel libmono-system-windows-forms4.0-cil libgdiplus xvfb xauth gcc python3; do
+    dpkg -s "$p" >/dev/null 2>&1 || NEED="$NEED $p"
+done
+if [ -n "$NEED" ]; then
+    $SUDO apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq $NEED >/dev/null
+fi
+dotnet build tests/TorridonTerminal.Tests -nologo -v q

@@ -1,6 +1,7 @@
 #!/bin/sh
-# Builds the program and its tests, installing first what a new machine lacks
-# (Debian's mono, WinForms, libgdiplus, Xvfb, gcc; NuGet packages come with the restore).
+# Builds the program, its tests and the native stand-ins in stubs/ (into build/stubs), installing
+# first what a new machine lacks (Debian's mono, WinForms, libgdiplus, Xvfb, gcc; NuGet packages
+# come with the restore).
 set -e
 cd "$(dirname "$0")"
 SUDO=""; [ "$(id -u)" = 0 ] || SUDO=sudo
@@ -12,4 +13,6 @@ if [ -n "$NEED" ]; then
     $SUDO apt-get update -qq
     DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq $NEED >/dev/null
 fi
+mkdir -p build/stubs
+gcc -shared -fPIC -O2 -Wall -o build/stubs/libptymodem.so stubs/ptymodem.c -ldl
 dotnet build tests/TorridonTerminal.Tests -nologo -v q

@@ -6,8 +6,9 @@ cd "$(dirname "$0")"
 mkdir -p build
 PACKAGES=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 set +e
-xvfb-run -a mono "$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-    tests/TorridonTerminal.Tests/bin/Debug/net48/TorridonTerminal.Tests.dll -noshadow -xml build/results.xml
+xvfb-run -a env LD_PRELOAD="$PWD/build/stubs/libptymodem.so" \
+    mono "$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    tests/TorridonTerminal.Tests/bin/Debug/net48/TorridonTerminal.Tests.exe -noshadow -xml build/results.xml
 RC=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET

@@ -1,10 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using Renmeza.Torridon.Devices;
 using Xunit;
 
 namespace TorridonTerminal.Tests
 {
     public class MainFormTests
     {
+        const string Banner = "Torridon 2.5\" HS Lite Drive Control Module\nFirmware Version 1.20\n>";
+
         [Fact]
         public void StartShowsConnectionDialogAndCancelLeavesNoDevice()
         {
@@ -20,6 +28,170 @@ namespace TorridonTerminal.Tests
                 Assert.Equal("NO DEVICE CONNECTED", Ui.Terminal(sMain));
                 Ui.Type(sMain, "version\r");
                 Assert.Equal("NO DEVICE CONNECTED", Ui.Terminal(sMain));
+                Ui.Release(sMain);
+            });
+        }
+
+        [Fact]
+        public void ConnectsOverSerialAndTelnet()
+        {
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty", "--telnet", "127.0.0.1"))
+            {
+                foreach (var sLink in new[] { Tuple.Create(0, sModule.Tty), Tuple.Create(2, "127.0.0.1") })
+                    Ui.Run(() =>
+                    {
+                        MainForm sMain = Ui.Start(sLink.Item1, sLink.Item2);
+                        string sText = Ui.Terminal(sMain);
+                        Assert.StartsWith("\nConnection Open\n", sText);
+                        Assert.EndsWith(Banner, sText);
+                        Ui.Type(sMain, "volt 5\r");
+                        Assert.EndsWith(">volt 5\nOK\n>", Ui.Terminal(sMain));
+                        Ui.Release(sMain);
+                    });
+            }
+        }
+
+        [Fact]
+        public void TerminalSendsCommandsAndShowsReplies()
+        {
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
+                Ui.Run(() =>
+                {
+                    MainForm sMain = Ui.Start(0, sModule.Tty);
+                    Ui.Type(sMain, "volt 5\r");
+                    Ui.Type(sMain, "volt?\r");
+                    Assert.EndsWith(">volt?\n5\n>", Ui.Terminal(sMain));
+                    // A comment is echoed and logged, not sent
+                    Ui.Type(sMain, "# note\r");
+                    Assert.EndsWith(">volt?\n5\n># note\n# note\n>", Ui.Terminal(sMain));
+                    Assert.False(sModule.Received("# note"));
+                    Assert.Equal(new[] { "volt 5", "volt?", "# note" }, Ui.Field<List<CommsLogLine>>(sMain, "mScriptLog").Select(l => l.Text));
+                    // Empty Enter clears the screen: the banner's ESC[2J scrolls it by blank lines
+                    Ui.Type(sMain, "\r");
+                    Assert.True(sModule.Received("*CLR"));
+                    Assert.Contains("# note\n>\n" + new string('\n', 10), Ui.Terminal(sMain));
+                    Assert.EndsWith(Banner, Ui.Terminal(sMain));
+                    Ui.Release(sMain);
+                });
+        }
+
+        [Fact]
+        public void EditingKeysAndHistory()
+        {
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
+                Ui.Run(() =>
+                {
+                    MainForm sMain = Ui.Start(0, sModule.Tty);
+                    Ui.Type(sMain, "volx\bt 7\r");
+                    Assert.EndsWith(">volt 7\nOK\n>", Ui.Terminal(sMain));
+                    // Tab recalls the last command in place of what is typed
+                    Ui.Type(sMain, "abc\t");
+                    Assert.EndsWith(">volt 7", Ui.Terminal(sMain));
+                    for (int i = 0; i < 12; i++) Ui.Type(sMain, "\b\b\b\b\b\b\bs" + i + " 1\r");
+                    List<string> sHistory = Ui.Field<List<string>>(sMain, "mCmdHistory");
+                    Assert.Equal(10, sHistory.Count);
+                    Assert.Equal("s2 1", sHistory[0]);
+                    Ui.Release(sMain);
+                });
+        }
+
+        static void Keys(MainForm Main, Keys Key)
+        {
+            Ui.Call(Main, "MainForm_KeyDown", Main, new KeyEventArgs(System.Windows.Forms.Keys.Control | Key));
+        }
+
+        [Fact]
+        public void CopyAndPasteThroughTheClipboard()
+        {
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
+                Ui.Run(() =>
+                {
+                    MainForm sMain = Ui.Start(0, sModule.Tty);
+                    RichTextBox sTerminal = Ui.Field<RichTextBox>(sMain, "rtbTerminal");
+                    sTerminal.Select(sTerminal.Text.IndexOf("Firmware"), 8);
+                    Keys(sMain, System.Windows.Forms.Keys.C);
+                    Assert.Equal("Firmware", Clipboard.GetText());
+                    // Only the first line is pasted
+                    Clipboard.SetText("volt 3\r\nvolt 4");
+                    Keys(sMain, System.Windows.Forms.Keys.V);
+                    Ui.Type(sMain, "\r");
+                    Assert.True(sModule.Received("volt 3"));
+                    Assert.False(sModule.Received("volt 4"));
+                    // At most 64 characters
+                    Clipboard.SetText(new string('x', 70));
+                    Keys(sMain, System.Windows.Forms.Keys.V);
+                    Assert.Equal(new string('x', 64), Ui.Field<string>(sMain, "mCurrentCommand"));
+                    Ui.Release(sMain);
+                });
+        }
+
+        [Fact]
+        public void SilentModuleGivesNoResponse()
+        {
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
+                Ui.Run(() =>
+                {
+                    MainForm sMain = Ui.Start(0, sModule.Tty);
+                    sModule.Control("mute");
+                    Ui.Type(sMain, "volt?\r");
+                    Assert.EndsWith(">volt?\n\nNo response from module!\n", Ui.Terminal(sMain));
+                    Ui.Release(sMain);
+                });
+        }
+
+        [Fact]
+        public void DisconnectAndTheButtonShowTheDialogAgain()
+        {
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
+                Ui.Run(() =>
+                {
+                    MainForm sMain = Ui.Start(0, sModule.Tty);
+                    AttachedDevice sDevice = Ui.Field<AttachedDevice>(sMain, "mMyDevice");
+                    bool sShown = false;
+                    Ui.WhenShown<ModuleSelector>(d => { sShown = true; ((Button)d.CancelButton).PerformClick(); });
+                    Ui.Menu(sMain, "cmdDisconnect").PerformClick();
+                    Assert.True(sShown);
+                    Assert.False(sDevice.TerminalComms.IsPortOpen);
+                    Assert.EndsWith("NO DEVICE CONNECTED", Ui.Terminal(sMain));
+                    Assert.True(Ui.Field<bool>(sMain, "mTerminalLocked"));
+                    // The "Looking for missing device" button brings the dialog back; connecting unlocks
+                    Ui.WhenShown<ModuleSelector>(d => Ui.Connect(d, 0, sModule.Tty));
+                    Ui.Call(sMain, "bShowConnect_Click", sMain, EventArgs.Empty);
+                    Assert.False(Ui.Field<bool>(sMain, "mTerminalLocked"));
+                    Assert.EndsWith(Banner, Ui.Terminal(sMain));
+                    Ui.Release(sMain);
+                });
+        }
+
+        [Fact]
+        public void ExitAndClosingTheWindowEndTheProgram()
+        {
+            foreach (string sHow in new[] { "exit", "close" })
+            {
+                Process sChild = Process.Start(new ProcessStartInfo("mono", "\"" + Assembly.GetExecutingAssembly().Location + "\" " + sHow) { UseShellExecute = false });
+                bool sEnded = sChild.WaitForExit(30000);
+                if (!sEnded) sChild.Kill();
+                Assert.True(sEnded, sHow);
+            }
+        }
+
+        [Fact]
+        public void AboutShowsTheVersion()
+        {
+            Ui.Run(() =>
+            {
+                MainForm sMain = new MainForm();
+                Ui.WhenShown<ModuleSelector>(d => ((Button)d.CancelButton).PerformClick());
+                sMain.Show();
+                string sMessage = null;
+                Ui.WhenShown<Form>(b =>
+                {
+                    sMessage = b.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Select(f => f.GetValue(b) as string).FirstOrDefault(t => t != null && t.StartsWith("Torridon Terminal v"));
+                    b.Close();
+                }, f => !(f is MainForm));
+                Ui.Menu(sMain, "cmdAbout").PerformClick();
+                Assert.StartsWith("Torridon Terminal v" + Application.ProductVersion, sMessage);
                 Ui.Release(sMain);
             });
         }

@@ -15,16 +15,23 @@ namespace TorridonTerminal.Tests
     static class Ui
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        /// <summary>First failure raised inside a window's handler, which WinForms would show in a dialog.</summary>
+        static Exception mFailure;
+
+        static Ui()
+        {
+            Application.ThreadException += (s, e) => { if (mFailure == null) mFailure = e.Exception; };
+        }
 
         /// <summary>Runs a window scenario on its own UI thread and rethrows its failure.</summary>
         public static void Run(Action Scenario)
         {
-            Exception sFailure = null;
-            Thread sThread = new Thread(() => { try { Scenario(); } catch (Exception e) { sFailure = e; } });
+            mFailure = null;
+            Thread sThread = new Thread(() => { try { Scenario(); } catch (Exception e) { if (mFailure == null) mFailure = e; } });
             sThread.SetApartmentState(ApartmentState.STA);
             sThread.Start();
             sThread.Join();
-            if (sFailure != null) throw new Exception("UI scenario failed", sFailure);
+            if (mFailure != null) throw new Exception("UI scenario failed", mFailure);
         }
 
         public static T Field<T>(object Owner, string Name)
@@ -38,18 +45,38 @@ namespace TorridonTerminal.Tests
         }
 
         /// <summary>Once a window of type T is showing (a modal one too), hands it to Act.</summary>
-        public static void WhenShown<T>(Action<T> Act) where T : Form
+        public static void WhenShown<T>(Action<T> Act, Func<T, bool> Which = null) where T : Form
         {
             System.Windows.Forms.Timer sTimer = new System.Windows.Forms.Timer();
             sTimer.Interval = 50;
             sTimer.Tick += (s, e) =>
             {
-                T sForm = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                T sForm = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (Which == null || Which(f)));
                 if (sForm == null) return;
                 sTimer.Stop();
-                Act(sForm);
+                try { Act(sForm); }
+                catch (Exception ex) { if (mFailure == null) mFailure = ex; sForm.Close(); }
             };
             sTimer.Start();
+        }
+
+        /// <summary>Opens the main window and connects through its dialog; Link is the dialog's position: 0 Serial, 1 USB, 2 Telnet.</summary>
+        public static MainForm Start(int Link, string Target)
+        {
+            MainForm sMain = new MainForm();
+            WhenShown<ModuleSelector>(d => Connect(d, Link, Target));
+            sMain.Show();
+            return sMain;
+        }
+
+        public static void Connect(ModuleSelector Dialog, int Link, string Target)
+        {
+            Field<ComboBox>(Dialog, "cbLink").SelectedIndex = Link;
+            Field<ComboBox>(Dialog, "cbTarget").Text = Target;
+            Field<Button>(Dialog, "bScan").PerformClick();
+            Assert.Equal(1, Field<ListBox>(Dialog, "lbModules").Items.Count);
+            Field<Button>(Dialog, "bConnect").PerformClick();
+            Assert.Equal(DialogResult.OK, Dialog.DialogResult);
         }
 
         /// <summary>Keys typed into the main window: the form sees each first (KeyPreview), then the terminal.</summary>
@@ -61,6 +88,11 @@ namespace TorridonTerminal.Tests
                 Call(Main, "MainForm_KeyPress", Main, sArgs);
                 if (!sArgs.Handled) Call(Main, "rtbTerminal_KeyPress", Main, sArgs);
             }
+        }
+
+        public static ToolStripMenuItem Menu(Form Owner, string Name)
+        {
+            return Field<ToolStripMenuItem>(Owner, Name);
         }
 
         public static string Terminal(MainForm Main)

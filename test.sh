@@ -6,7 +6,10 @@ cd "$(dirname "$0")"
 mkdir -p build
 PACKAGES=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 set +e
-xvfb-run -a env LD_PRELOAD="$PWD/build/stubs/libptymodem.so" \
+# Mono maps kernel32.dll to its own symbols, so that stand-in is preloaded; the others are found
+# on LD_LIBRARY_PATH.
+xvfb-run -a env LD_PRELOAD="$PWD/build/stubs/libptymodem.so $PWD/build/stubs/libkernel32.dll.so" \
+    LD_LIBRARY_PATH="$PWD/build/stubs" \
     mono "$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/TorridonTerminal.Tests/bin/Debug/net48/TorridonTerminal.Tests.exe -noshadow -xml build/results.xml
 RC=$?

@@ -273,10 +273,13 @@ def accept_usb(server):
 
 
 def unplug():
+    for s in [usb_server] + usb_conns:
+        try:
+            s.shutdown(socket.SHUT_RDWR)
+        except OSError:  # already closed
+            pass
     usb_server.close()
     os.unlink(usb_path)
-    for c in usb_conns:
-        c.shutdown(socket.SHUT_RDWR)
     usb_conns.clear()
 
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Renmeza.Torridon.Devices;
 using Xunit;
@@ -33,11 +34,11 @@ namespace TorridonTerminal.Tests
         }
 
         [Fact]
-        public void ConnectsOverSerialAndTelnet()
+        public void ConnectsOverEachLink()
         {
-            using (StandIn sModule = new StandIn("--serial", "{dir}/tty", "--telnet", "127.0.0.1"))
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty", "--telnet", "127.0.0.1", "--usb", "{dir}/usb"))
             {
-                foreach (var sLink in new[] { Tuple.Create(0, sModule.Tty), Tuple.Create(2, "127.0.0.1") })
+                foreach (var sLink in new[] { Tuple.Create(0, sModule.Tty), Tuple.Create(1, ""), Tuple.Create(2, "127.0.0.1") })
                     Ui.Run(() =>
                     {
                         MainForm sMain = Ui.Start(sLink.Item1, sLink.Item2);
@@ -159,6 +160,43 @@ namespace TorridonTerminal.Tests
                     Ui.Call(sMain, "bShowConnect_Click", sMain, EventArgs.Empty);
                     Assert.False(Ui.Field<bool>(sMain, "mTerminalLocked"));
                     Assert.EndsWith(Banner, Ui.Terminal(sMain));
+                    Ui.Release(sMain);
+                });
+        }
+
+        /// <summary>What Windows does when a USB device comes or goes.</summary>
+        static void DeviceChange(MainForm Main)
+        {
+            Ui.Call(Main, "WndProc", Message.Create(Main.Handle, 0x219, IntPtr.Zero, IntPtr.Zero));
+        }
+
+        [Fact]
+        public void UnpluggedUsbModuleIsSoughtUntilItReturns()
+        {
+            using (StandIn sModule = new StandIn("--usb", "{dir}/usb"))
+                Ui.Run(() =>
+                {
+                    MainForm sMain = Ui.Start(1, "");
+                    Ui.Type(sMain, "volt 5\r");
+                    // A device change while the module answers changes nothing
+                    DeviceChange(sMain);
+                    Assert.EndsWith(">volt 5\nOK\n>", Ui.Terminal(sMain));
+                    sModule.Control("unplug");
+                    new Thread(() => { Thread.Sleep(1500); sModule.Control("plug"); }).Start();
+                    DeviceChange(sMain);
+                    Assert.EndsWith(">volt 5\nOK\n>\nDevice has been disconnected!\n\nDevice reconnected\n>", Ui.Terminal(sMain));
+                    Ui.Type(sMain, "volt?\r");
+                    Assert.EndsWith(">volt?\n5\n>", Ui.Terminal(sMain));
+                    // Gone for good: the button ends the search and shows the dialog
+                    sModule.Control("unplug");
+                    Button sButton = Ui.Field<Button>(sMain, "bShowConnect");
+                    Ui.WhenShown<ModuleSelector>(d => ((Button)d.CancelButton).PerformClick());
+                    System.Windows.Forms.Timer sTimer = new System.Windows.Forms.Timer { Interval = 500 };
+                    sTimer.Tick += (s, e) => { if (sButton.Visible) { sTimer.Stop(); sButton.PerformClick(); } };
+                    sTimer.Start();
+                    DeviceChange(sMain);
+                    Assert.EndsWith("Device has been disconnected!\nNO DEVICE CONNECTED", Ui.Terminal(sMain));
+                    Assert.False(sButton.Visible);
                     Ui.Release(sMain);
                 });
         }

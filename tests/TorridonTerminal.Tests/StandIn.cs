@@ -21,6 +21,8 @@ namespace TorridonTerminal.Tests
         public StandIn(params string[] Options)
         {
             Directory.CreateDirectory(Dir);
+            // The Windows USB stack stand-in lists the devices in this folder
+            Environment.SetEnvironmentVariable("TORRIDON_USB_DIR", Path.Combine(Dir, "usb"));
             string sArgs = string.Join(" ", Options.Select(o => "\"" + o.Replace("{dir}", Dir) + "\""));
             mProcess = new Process();
             mProcess.StartInfo = new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "torridon_module.py") + "\" " + sArgs)

@@ -74,7 +74,7 @@ namespace TorridonTerminal.Tests
             Field<ComboBox>(Dialog, "cbLink").SelectedIndex = Link;
             Field<ComboBox>(Dialog, "cbTarget").Text = Target;
             Field<Button>(Dialog, "bScan").PerformClick();
-            Assert.Equal(1, Field<ListBox>(Dialog, "lbModules").Items.Count);
+            Assert.Single(Field<ListBox>(Dialog, "lbModules").Items);
             Field<Button>(Dialog, "bConnect").PerformClick();
             Assert.Equal(DialogResult.OK, Dialog.DialogResult);
         }

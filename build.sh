@@ -15,6 +15,7 @@ if [ -n "$NEED" ]; then
 fi
 mkdir -p build/stubs
 gcc -shared -fPIC -O2 -Wall -o build/stubs/libptymodem.so stubs/ptymodem.c -ldl
+gcc -shared -fPIC -O2 -Wall -o build/stubs/libUSER32.DLL.so stubs/user32.c
 for LIB in kernel32 setupapi winusb; do
     gcc -shared -fPIC -O2 -Wall -D$(echo $LIB | tr a-z A-Z) -o build/stubs/lib$LIB.dll.so stubs/winusb_stack.c
 done

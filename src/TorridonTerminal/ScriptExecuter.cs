@@ -743,11 +743,8 @@ namespace TorridonTerminal
                     //Open the file name for writing
                     System.IO.StreamWriter sw = new System.IO.StreamWriter(dlg.FileName);
 
-                    //Write out the data
-                    foreach (String line in rtbScript.Lines)
-                        {
-                        sw.Write(line + "\r\n");
-                        }
+                    //Write out the data; Lines ends with the empty line after the last newline
+                    sw.Write(String.Join("\r\n", rtbScript.Lines));
 
                     sw.Close();
                     }

@@ -6,7 +6,7 @@ set -e
 cd "$(dirname "$0")"
 SUDO=""; [ "$(id -u)" = 0 ] || SUDO=sudo
 NEED=""
-for p in mono-devel libmono-system-windows-forms4.0-cil libgdiplus xvfb xauth gcc python3; do
+for p in mono-devel libmono-system-windows-forms4.0-cil libgdiplus fonts-dejavu-core xvfb xauth gcc python3; do
     dpkg -s "$p" >/dev/null 2>&1 || NEED="$NEED $p"
 done
 if [ -n "$NEED" ]; then

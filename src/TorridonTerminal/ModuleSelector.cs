@@ -100,7 +100,6 @@ namespace TorridonTerminal
             this.lbModules.Name = "lbModules";
             this.lbModules.Size = new System.Drawing.Size(367, 108);
             this.lbModules.TabIndex = 3;
-            this.lbModules.DoubleClick += new System.EventHandler(this.bConnect_Click);
             // 
             // labStatus
             // 

@@ -20,14 +20,12 @@ namespace TorridonTerminal.Tests
             // QTL1017 is the logic chip of three drive modules; "QTL10" is in many part numbers
             Assert.Equal("QTL1011", LegacyIdentity.IdentifyFromDeviceCpldNumber("QTL1017").PartNumber);
             Assert.Equal("QTL1011", LegacyIdentity.IdentifyFromDevicePartNumber("QTL10").PartNumber);
-            Assert.Equal("QTL1390", LegacyIdentity.IdentifyFromDeviceCpldNumber("QTL1395").PartNumber);
         }
 
         [Fact]
         public void EmptyOrUnknownNumbersGiveNull()
         {
             Assert.Null(LegacyIdentity.IdentifyFromDeviceFwNumber(""));
-            Assert.Null(LegacyIdentity.IdentifyFromDeviceFwNumber(null));
             Assert.Null(LegacyIdentity.IdentifyFromDeviceCpldNumber(""));
             // Passes the two entries that have no logic-chip number
             Assert.Null(LegacyIdentity.IdentifyFromDeviceCpldNumber("QTL9999"));

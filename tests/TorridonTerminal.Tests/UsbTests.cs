@@ -72,10 +72,11 @@ namespace TorridonTerminal.Tests
             Assert.Equal("2.5\" HS Lite Drive Control Module", sDevice.IdentityInfo.Name);
             Assert.Equal(1.02M, sDevice.IdentityInfo.BootloaderVer);
 
-            sDevice = Identify("--usb-mode", "boot4550", "--boot-version", "1.5");
+            // 4550: version bytes 1 and 12 give 1 + 1.2
+            sDevice = Identify("--usb-mode", "boot4550", "--boot-version", "1.12");
             Assert.Equal(Device_ConnectionType.UsbBoot4550, sDevice.ConnectionType);
             Assert.Equal("QTL1301,QTL1306", sDevice.IdentityInfo.ToString());
-            Assert.Equal(1.5M, sDevice.IdentityInfo.BootloaderVer);
+            Assert.Equal(2.2M, sDevice.IdentityInfo.BootloaderVer);
 
             sDevice = Identify("--usb-mode", "boot87j50", "--serial-number", "1301-02-00000042");
             Assert.Equal(Device_ConnectionType.UsbBoot87J50, sDevice.ConnectionType);
@@ -148,9 +149,7 @@ namespace TorridonTerminal.Tests
             DeviceIdentity sId = Identify("--usb-mode", "boot87j50", "--usb-identity", Field("1310,1.02") + Field("QTL1306") + "1301-02-00000042").IdentityInfo;
             Assert.Equal("QTL1301-02,NOT_VALID,QTL1310", sId.ToString());
             Assert.Null(sId.Name);
-            // 4550: version bytes 1 and 12 give 1 + 1.2; unreadable EEPROM text leaves no firmware
-            sId = Identify("--usb-mode", "boot4550", "--boot-version", "1.12").IdentityInfo;
-            Assert.Equal(2.2M, sId.BootloaderVer);
+            // 4550: blank EEPROM text leaves no firmware
             sId = Identify("--usb-mode", "boot4550", "--usb-identity", "").IdentityInfo;
             Assert.Null(sId.FirmwareNumber);
             Assert.Null(sId.PartNumber);

@@ -55,45 +55,39 @@ namespace TorridonTerminal.Tests
         [Fact]
         public void TerminalSendsCommandsAndShowsReplies()
         {
-            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
-                Ui.Run(() =>
-                {
-                    MainForm sMain = Ui.Start(0, sModule.Tty);
-                    Ui.Type(sMain, "volt 5\r");
-                    Ui.Type(sMain, "volt?\r");
-                    Assert.EndsWith(">volt?\n5\n>", Ui.Terminal(sMain));
-                    // A comment is echoed and logged, not sent
-                    Ui.Type(sMain, "# note\r");
-                    Assert.EndsWith(">volt?\n5\n># note\n# note\n>", Ui.Terminal(sMain));
-                    Assert.False(sModule.Received("# note"));
-                    Assert.Equal(new[] { "volt 5", "volt?", "# note" }, Ui.Field<List<CommsLogLine>>(sMain, "mScriptLog").Select(l => l.Text));
-                    // Empty Enter clears the screen: the banner's ESC[2J scrolls it by blank lines
-                    Ui.Type(sMain, "\r");
-                    Assert.True(sModule.Received("*CLR"));
-                    Assert.Contains("# note\n>\n" + new string('\n', 10), Ui.Terminal(sMain));
-                    Assert.EndsWith(Banner, Ui.Terminal(sMain));
-                    Ui.Release(sMain);
-                });
+            Ui.OnSerialModule((sModule, sMain) =>
+            {
+                Ui.Type(sMain, "volt 5\r");
+                Ui.Type(sMain, "volt?\r");
+                Assert.EndsWith(">volt?\n5\n>", Ui.Terminal(sMain));
+                // A comment is echoed and logged, not sent
+                Ui.Type(sMain, "# note\r");
+                Assert.EndsWith(">volt?\n5\n># note\n# note\n>", Ui.Terminal(sMain));
+                Assert.False(sModule.Received("# note"));
+                Assert.Equal(new[] { "volt 5", "volt?", "# note" }, Ui.Field<List<CommsLogLine>>(sMain, "mScriptLog").Select(l => l.Text));
+                // Empty Enter clears the screen: the banner's ESC[2J scrolls it by blank lines
+                Ui.Type(sMain, "\r");
+                Assert.True(sModule.Received("*CLR"));
+                Assert.Contains("# note\n>\n" + new string('\n', 10), Ui.Terminal(sMain));
+                Assert.EndsWith(Banner, Ui.Terminal(sMain));
+            });
         }
 
         [Fact]
         public void EditingKeysAndHistory()
         {
-            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
-                Ui.Run(() =>
-                {
-                    MainForm sMain = Ui.Start(0, sModule.Tty);
-                    Ui.Type(sMain, "volx\bt 7\r");
-                    Assert.EndsWith(">volt 7\nOK\n>", Ui.Terminal(sMain));
-                    // Tab recalls the last command in place of what is typed
-                    Ui.Type(sMain, "abc\t");
-                    Assert.EndsWith(">volt 7", Ui.Terminal(sMain));
-                    for (int i = 0; i < 12; i++) Ui.Type(sMain, "\b\b\b\b\b\b\bs" + i + " 1\r");
-                    List<string> sHistory = Ui.Field<List<string>>(sMain, "mCmdHistory");
-                    Assert.Equal(10, sHistory.Count);
-                    Assert.Equal("s2 1", sHistory[0]);
-                    Ui.Release(sMain);
-                });
+            Ui.OnSerialModule((sModule, sMain) =>
+            {
+                Ui.Type(sMain, "volx\bt 7\r");
+                Assert.EndsWith(">volt 7\nOK\n>", Ui.Terminal(sMain));
+                // Tab recalls the last command in place of what is typed
+                Ui.Type(sMain, "abc\t");
+                Assert.EndsWith(">volt 7", Ui.Terminal(sMain));
+                for (int i = 0; i < 12; i++) Ui.Type(sMain, "\b\b\b\b\b\b\bs" + i + " 1\r");
+                List<string> sHistory = Ui.Field<List<string>>(sMain, "mCmdHistory");
+                Assert.Equal(10, sHistory.Count);
+                Assert.Equal("s2 1", sHistory[0]);
+            });
         }
 
         static void Keys(MainForm Main, Keys Key)
@@ -104,64 +98,55 @@ namespace TorridonTerminal.Tests
         [Fact]
         public void CopyAndPasteThroughTheClipboard()
         {
-            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
-                Ui.Run(() =>
-                {
-                    MainForm sMain = Ui.Start(0, sModule.Tty);
-                    RichTextBox sTerminal = Ui.Field<RichTextBox>(sMain, "rtbTerminal");
-                    sTerminal.Select(sTerminal.Text.IndexOf("Firmware"), 8);
-                    Keys(sMain, System.Windows.Forms.Keys.C);
-                    Assert.Equal("Firmware", Clipboard.GetText());
-                    // Only the first line is pasted
-                    Clipboard.SetText("volt 3\r\nvolt 4");
-                    Keys(sMain, System.Windows.Forms.Keys.V);
-                    Ui.Type(sMain, "\r");
-                    Assert.True(sModule.Received("volt 3"));
-                    Assert.False(sModule.Received("volt 4"));
-                    // At most 64 characters
-                    Clipboard.SetText(new string('x', 70));
-                    Keys(sMain, System.Windows.Forms.Keys.V);
-                    Assert.Equal(new string('x', 64), Ui.Field<string>(sMain, "mCurrentCommand"));
-                    Ui.Release(sMain);
-                });
+            Ui.OnSerialModule((sModule, sMain) =>
+            {
+                RichTextBox sTerminal = Ui.Field<RichTextBox>(sMain, "rtbTerminal");
+                sTerminal.Select(sTerminal.Text.IndexOf("Firmware"), 8);
+                Keys(sMain, System.Windows.Forms.Keys.C);
+                Assert.Equal("Firmware", Clipboard.GetText());
+                // Only the first line is pasted
+                Clipboard.SetText("volt 3\r\nvolt 4");
+                Keys(sMain, System.Windows.Forms.Keys.V);
+                Ui.Type(sMain, "\r");
+                Assert.True(sModule.Received("volt 3"));
+                Assert.False(sModule.Received("volt 4"));
+                // At most 64 characters
+                Clipboard.SetText(new string('x', 70));
+                Keys(sMain, System.Windows.Forms.Keys.V);
+                Assert.Equal(new string('x', 64), Ui.Field<string>(sMain, "mCurrentCommand"));
+            });
         }
 
         [Fact]
         public void SilentModuleGivesNoResponse()
         {
-            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
-                Ui.Run(() =>
-                {
-                    MainForm sMain = Ui.Start(0, sModule.Tty);
-                    sModule.Control("mute");
-                    Ui.Type(sMain, "volt?\r");
-                    Assert.EndsWith(">volt?\n\nNo response from module!\n", Ui.Terminal(sMain));
-                    Ui.Release(sMain);
-                });
+            Ui.OnSerialModule((sModule, sMain) =>
+            {
+                sModule.Control("mute");
+                Ui.Type(sMain, "volt?\r");
+                Assert.EndsWith(">volt?\n\nNo response from module!\n", Ui.Terminal(sMain));
+            });
         }
 
         [Fact]
         public void DisconnectAndTheButtonShowTheDialogAgain()
         {
-            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
-                Ui.Run(() =>
-                {
-                    MainForm sMain = Ui.Start(0, sModule.Tty);
-                    AttachedDevice sDevice = Ui.Field<AttachedDevice>(sMain, "mMyDevice");
-                    bool sShown = false;
-                    Ui.WhenShown<ModuleSelector>(d => { sShown = true; ((Button)d.CancelButton).PerformClick(); });
-                    Ui.Menu(sMain, "cmdDisconnect").PerformClick();
-                    Assert.True(sShown);
-                    Assert.False(sDevice.TerminalComms.IsPortOpen);
-                    Assert.EndsWith("NO DEVICE CONNECTED", Ui.Terminal(sMain));
-                    Assert.True(Ui.Field<bool>(sMain, "mTerminalLocked"));
-                    // The "Looking for missing device" button brings the dialog back; connecting unlocks
-                    Ui.WhenShown<ModuleSelector>(d => Ui.Connect(d, 0, sModule.Tty));
-                    Ui.Call(sMain, "bShowConnect_Click", sMain, EventArgs.Empty);
-                    Assert.False(Ui.Field<bool>(sMain, "mTerminalLocked"));
-                    Assert.EndsWith(Banner, Ui.Terminal(sMain));
-                    Ui.Release(sMain);
-                });
+            Ui.OnSerialModule((sModule, sMain) =>
+            {
+                AttachedDevice sDevice = Ui.Field<AttachedDevice>(sMain, "mMyDevice");
+                bool sShown = false;
+                Ui.WhenShown<ModuleSelector>(d => { sShown = true; ((Button)d.CancelButton).PerformClick(); });
+                Ui.Menu(sMain, "cmdDisconnect").PerformClick();
+                Assert.True(sShown);
+                Assert.False(sDevice.TerminalComms.IsPortOpen);
+                Assert.EndsWith("NO DEVICE CONNECTED", Ui.Terminal(sMain));
+                Assert.True(Ui.Field<bool>(sMain, "mTerminalLocked"));
+                // The "Looking for missing device" button brings the dialog back; connecting unlocks
+                Ui.WhenShown<ModuleSelector>(d => Ui.Connect(d, 0, sModule.Tty));
+                Ui.Call(sMain, "bShowConnect_Click", sMain, EventArgs.Empty);
+                Assert.False(Ui.Field<bool>(sMain, "mTerminalLocked"));
+                Assert.EndsWith(Banner, Ui.Terminal(sMain));
+            });
         }
 
         /// <summary>What Windows does when a USB device comes or goes.</summary>

@@ -51,44 +51,40 @@ namespace TorridonTerminal.Tests
         [Fact]
         public void ScriptExecutorReplaysTheTerminalsCommands()
         {
-            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
-                Ui.Run(() =>
-                {
-                    MainForm sMain = Ui.Start(0, sModule.Tty);
-                    ScriptExecuter sScript = Open(sMain, "volt 5\r# check it\rvolt?\r");
-                    RichTextBox sLines = Ui.Field<RichTextBox>(sScript, "rtbScript"), sLog = Ui.Field<RichTextBox>(sScript, "rtbLog");
-                    Assert.Equal(new[] { "volt 5", "# check it", "volt?" }, sLines.Lines.Take(3));
-                    // Step runs the current line and logs it with its reply
-                    Ui.Field<Button>(sScript, "bStep").PerformClick();
-                    Assert.Equal(new[] { "volt 5", "OK" }, sLog.Lines.Take(2));
-                    Assert.Equal(Color.Green, LineColor(sLog, 1));
-                    // Double-click picks the line to run from; Run goes to the end and gives the windows back
-                    sLines.SelectionStart = sLines.GetFirstCharIndexFromLine(1);
-                    Ui.Call(sScript, "rtbScript_MouseDoubleClick", sLines, new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0));
-                    Ui.Field<Button>(sScript, "bClearLog").PerformClick();
-                    Assert.Equal("", sLog.Text);
-                    Button sRun = Ui.Field<Button>(sScript, "bRun");
-                    sRun.PerformClick();
-                    Assert.False(sMain.Enabled);
-                    PumpUntil(() => sRun.Enabled);
-                    Assert.True(sMain.Enabled);
-                    Assert.Equal(new[] { "# check it", "volt?", "5" }, sLog.Lines.Take(3));
-                    // Save, clear, load: the same script
-                    string sFile = Path.Combine(sModule.Dir, "script.txt");
-                    string[] sSaved = sLines.Lines;
-                    PickFile(sFile, () => Ui.Menu(sScript, "cmdSave").PerformClick());
-                    Ui.Field<Button>(sScript, "bClearScript").PerformClick();
-                    Assert.Equal("", sLines.Text);
-                    PickFile(sFile, () => Ui.Menu(sScript, "cmdLoad").PerformClick());
-                    Assert.Equal(sSaved, sLines.Lines);
-                    Assert.Equal(Color.DarkGreen, LineColor(sLines, 1));
-                    // The format timer colours an edited script's comment and error lines
-                    sLines.AppendText("FAIL here\r\n# note\r\n");
-                    PumpUntil(() => LineColor(sLines, sSaved.Length - 1) == Color.Red);
-                    Assert.Equal(Color.DarkGreen, LineColor(sLines, sSaved.Length));
-                    sScript.Dispose();
-                    Ui.Release(sMain);
-                });
+            Ui.OnSerialModule((sModule, sMain) =>
+            {
+                ScriptExecuter sScript = Open(sMain, "volt 5\r# check it\rvolt?\r");
+                RichTextBox sLines = Ui.Field<RichTextBox>(sScript, "rtbScript"), sLog = Ui.Field<RichTextBox>(sScript, "rtbLog");
+                Assert.Equal(new[] { "volt 5", "# check it", "volt?" }, sLines.Lines.Take(3));
+                // Step runs the current line and logs it with its reply
+                Ui.Field<Button>(sScript, "bStep").PerformClick();
+                Assert.Equal(new[] { "volt 5", "OK" }, sLog.Lines.Take(2));
+                Assert.Equal(Color.Green, LineColor(sLog, 1));
+                // Double-click picks the line to run from; Run goes to the end and gives the windows back
+                PickLine(sScript, 1);
+                Ui.Field<Button>(sScript, "bClearLog").PerformClick();
+                Assert.Equal("", sLog.Text);
+                Button sRun = Ui.Field<Button>(sScript, "bRun");
+                sRun.PerformClick();
+                Assert.False(sMain.Enabled);
+                PumpUntil(() => sRun.Enabled);
+                Assert.True(sMain.Enabled);
+                Assert.Equal(new[] { "# check it", "volt?", "5" }, sLog.Lines.Take(3));
+                // Save, clear, load: the same script
+                string sFile = Path.Combine(sModule.Dir, "script.txt");
+                string[] sSaved = sLines.Lines;
+                PickFile(sFile, () => Ui.Menu(sScript, "cmdSave").PerformClick());
+                Ui.Field<Button>(sScript, "bClearScript").PerformClick();
+                Assert.Equal("", sLines.Text);
+                PickFile(sFile, () => Ui.Menu(sScript, "cmdLoad").PerformClick());
+                Assert.Equal(sSaved, sLines.Lines);
+                Assert.Equal(Color.DarkGreen, LineColor(sLines, 1));
+                // The format timer colours an edited script's comment and error lines
+                sLines.AppendText("FAIL here\r\n# note\r\n");
+                PumpUntil(() => LineColor(sLines, sSaved.Length - 1) == Color.Red);
+                Assert.Equal(Color.DarkGreen, LineColor(sLines, sSaved.Length));
+                sScript.Dispose();
+            });
         }
 
         /// <summary>Makes Line the one to run from, as a double-click on it does.</summary>
@@ -102,57 +98,51 @@ namespace TorridonTerminal.Tests
         [Fact]
         public void StopAbortsARun()
         {
-            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
-                Ui.Run(() =>
-                {
-                    MainForm sMain = Ui.Start(0, sModule.Tty);
-                    ScriptExecuter sScript = Open(sMain, "");
-                    Ui.Field<RichTextBox>(sScript, "rtbScript").Text = string.Concat(Enumerable.Range(1, 8).Select(i => "run" + i + " 1\r\n"));
-                    PickLine(sScript, 0);
-                    Button sRun = Ui.Field<Button>(sScript, "bRun");
-                    sRun.PerformClick();
-                    PumpUntil(() => sModule.Received("run2 1"));
-                    Ui.Field<Button>(sScript, "bStop").PerformClick();
-                    Assert.True(sRun.Enabled);
-                    Assert.True(sMain.Enabled);
-                    Stopwatch sClock = Stopwatch.StartNew();
-                    PumpUntil(() => sClock.ElapsedMilliseconds > 1500);
-                    Assert.False(sModule.Received("run5 1"));
-                    sScript.Dispose();
-                    Ui.Release(sMain);
-                });
+            Ui.OnSerialModule((sModule, sMain) =>
+            {
+                ScriptExecuter sScript = Open(sMain, "");
+                Ui.Field<RichTextBox>(sScript, "rtbScript").Text = string.Concat(Enumerable.Range(1, 8).Select(i => "run" + i + " 1\r\n"));
+                PickLine(sScript, 0);
+                Button sRun = Ui.Field<Button>(sScript, "bRun");
+                sRun.PerformClick();
+                PumpUntil(() => sModule.Received("run2 1"));
+                Ui.Field<Button>(sScript, "bStop").PerformClick();
+                Assert.True(sRun.Enabled);
+                Assert.True(sMain.Enabled);
+                Stopwatch sClock = Stopwatch.StartNew();
+                PumpUntil(() => sClock.ElapsedMilliseconds > 1500);
+                Assert.False(sModule.Received("run5 1"));
+                sScript.Dispose();
+            });
         }
 
         [Fact]
         public void ScriptRecordingAndStepRules()
         {
-            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
-                Ui.Run(() =>
-                {
-                    MainForm sMain = Ui.Start(0, sModule.Tty);
-                    ScriptExecuter sScript = Open(sMain, "");
-                    RichTextBox sLines = Ui.Field<RichTextBox>(sScript, "rtbScript"), sLog = Ui.Field<RichTextBox>(sScript, "rtbLog");
-                    // Only commands and line comments are recorded; typed ones go straight in while it is open
-                    foreach (CommsLogLine_Type sType in Enum.GetValues(typeof(CommsLogLine_Type)))
-                        sScript.AppendLogLine(new CommsLogLine(sType, sType.ToString()));
-                    Ui.Type(sMain, "volt?\r");
-                    Assert.Equal(new[] { "LineComment", "Command", "volt?", "" }, sLines.Lines);
-                    // A step the module does not answer
-                    PickLine(sScript, 2);
-                    sModule.Control("mute");
-                    Button sStep = Ui.Field<Button>(sScript, "bStep");
-                    sStep.PerformClick();
-                    Assert.Equal("Fail: No response from module", sLog.Lines.Last(l => l != ""));
-                    // Stepping past the last line is refused
-                    sModule.Control("unmute");
-                    sStep.PerformClick();
-                    string sRefusal = null;
-                    Ui.WhenShown<Form>(b => { sRefusal = b.Text; b.Close(); }, f => f.Text == "End of Script!");
-                    sStep.PerformClick();
-                    Assert.Equal("End of Script!", sRefusal);
-                    sScript.Dispose();
-                    Ui.Release(sMain);
-                });
+            Ui.OnSerialModule((sModule, sMain) =>
+            {
+                ScriptExecuter sScript = Open(sMain, "");
+                RichTextBox sLines = Ui.Field<RichTextBox>(sScript, "rtbScript"), sLog = Ui.Field<RichTextBox>(sScript, "rtbLog");
+                // Only commands and line comments are recorded; typed ones go straight in while it is open
+                foreach (CommsLogLine_Type sType in Enum.GetValues(typeof(CommsLogLine_Type)))
+                    sScript.AppendLogLine(new CommsLogLine(sType, sType.ToString()));
+                Ui.Type(sMain, "volt?\r");
+                Assert.Equal(new[] { "LineComment", "Command", "volt?", "" }, sLines.Lines);
+                // A step the module does not answer
+                PickLine(sScript, 2);
+                sModule.Control("mute");
+                Button sStep = Ui.Field<Button>(sScript, "bStep");
+                sStep.PerformClick();
+                Assert.Equal("Fail: No response from module", sLog.Lines.Last(l => l != ""));
+                // Stepping past the last line is refused
+                sModule.Control("unmute");
+                sStep.PerformClick();
+                string sRefusal = null;
+                Ui.WhenShown<Form>(b => { sRefusal = b.Text; b.Close(); }, f => f.Text == "End of Script!");
+                sStep.PerformClick();
+                Assert.Equal("End of Script!", sRefusal);
+                sScript.Dispose();
+            });
         }
     }
 }

@@ -69,6 +69,18 @@ namespace TorridonTerminal.Tests
             return sMain;
         }
 
+        /// <summary>Runs Scenario on a main window connected over serial to a module stand-in of its own.</summary>
+        public static void OnSerialModule(Action<StandIn, MainForm> Scenario)
+        {
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty"))
+                Run(() =>
+                {
+                    MainForm sMain = Start(0, sModule.Tty);
+                    Scenario(sModule, sMain);
+                    Release(sMain);
+                });
+        }
+
         public static void Connect(ModuleSelector Dialog, int Link, string Target)
         {
             Field<ComboBox>(Dialog, "cbLink").SelectedIndex = Link;

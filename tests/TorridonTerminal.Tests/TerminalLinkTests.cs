@@ -192,6 +192,22 @@ namespace TorridonTerminal.Tests
         }
 
         [Fact]
+        public void ArrayStaysOpenAfterSubScanWhenKeepingConnections()
+        {
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty", "--name", "28 Port Array Controller", "--module", "2=QTL1301", "--module", "4=QTL1443"))
+            {
+                LocateDevices sScanner = new LocateDevices();
+                sScanner.KeepConnectionOpen = true;
+                AttachedDevice sController = ScanController(sModule, sScanner);
+                Assert.Equal(2, sScanner.ScanForSubDevices(sController));
+                List<string> sReply;
+                Assert.True(sScanner.ConnectToDevice(sController.SubDevices[1]));
+                Assert.True(sController.SubDevices[1].ExecuteTerminalCommand("gain 22", 500, out sReply));
+                Assert.Equal(new[] { "OK" }, sReply);
+            }
+        }
+
+        [Fact]
         public void ReplyFromAnotherAddressFailsTheCall()
         {
             using (StandIn sModule = new StandIn("--serial", "{dir}/tty", "--name", "28 Port Array Controller", "--module", "1=QTL1301"))

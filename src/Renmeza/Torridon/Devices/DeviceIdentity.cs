@@ -126,12 +126,9 @@ namespace Renmeza.Torridon.Devices
             //Store the found locations
             Array.SubDevices = subDevs;
 
-            if (mKeepConnectionOpen)
+            if (!mKeepConnectionOpen)
             {
-                foreach (AttachedDevice dev in mFoundDevices)
-                {
-                    dev.CloseConnection();
-                }
+                Array.CloseConnection();
             }
 
             return devCount;

@@ -25,6 +25,7 @@ namespace TorridonTerminal.Tests
         [Fact]
         public void EmptyOrUnknownNumbersGiveNull()
         {
+            Assert.Null(LegacyIdentity.IdentifyFromDevicePartNumber(""));
             Assert.Null(LegacyIdentity.IdentifyFromDeviceFwNumber(""));
             Assert.Null(LegacyIdentity.IdentifyFromDeviceCpldNumber(""));
             // Passes the two entries that have no logic-chip number

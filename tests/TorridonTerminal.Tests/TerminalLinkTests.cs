@@ -89,6 +89,7 @@ namespace TorridonTerminal.Tests
                     sDevice.CloseConnection();
                     Assert.False(sDevice.TerminalComms.IsPortOpen);
                     Assert.False(sDevice.ExecuteTerminalCommand("volt?", 500, out sReply));
+                    Assert.False(sDevice.TerminalComms.CheckComms());
                 }
             }
         }
@@ -220,6 +221,9 @@ namespace TorridonTerminal.Tests
                 Assert.False(sMissing.ExecuteTerminalCommand("volt?", 500, out sReply));
                 Assert.Null(sReply);
                 Assert.True(sModule.Received("volt? <7>"));
+                // So does a controller that does not answer
+                sModule.Control("mute");
+                Assert.False(sController.OpenSubDevice(1).ExecuteTerminalCommand("volt?", 300, out sReply));
                 sMissing.CloseConnection();
             }
         }

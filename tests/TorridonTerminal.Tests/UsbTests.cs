@@ -57,6 +57,9 @@ namespace TorridonTerminal.Tests
                 // A reply longer than one packet
                 Assert.True(sDevice.ExecuteTerminalCommand("*IDN?", 500, out sReply));
                 Assert.Equal(5, sReply.Count);
+                // The terminal link only unlocks the device it shares
+                sDevice.TerminalComms.Close();
+                Assert.NotNull(sDevice.UsbComms.Handle);
                 sDevice.CloseConnection();
                 Assert.False(sDevice.CheckComms());
                 Assert.False(sDevice.ExecuteTerminalCommand("volt?", 500, out sReply));
@@ -149,6 +152,11 @@ namespace TorridonTerminal.Tests
             DeviceIdentity sId = Identify("--usb-mode", "boot87j50", "--usb-identity", Field("1310,1.02") + Field("QTL1306") + "1301-02-00000042").IdentityInfo;
             Assert.Equal("QTL1301-02,NOT_VALID,QTL1310", sId.ToString());
             Assert.Null(sId.Name);
+            // 87J50: fields shortened by the trimmed padding
+            Assert.Equal("1301-02-0042", Identify("--usb-mode", "boot87j50").IdentityInfo.SerialNumber);
+            sId = Identify("--usb-mode", "boot87j50", "--usb-identity", Field("1310,1.02") + "QTL1306,1.20").IdentityInfo;
+            Assert.Equal("QTL1306", sId.FirmwareNumber);
+            Assert.Null(sId.SerialNumber);
             // 4550: blank EEPROM text leaves no firmware
             sId = Identify("--usb-mode", "boot4550", "--usb-identity", "").IdentityInfo;
             Assert.Null(sId.FirmwareNumber);

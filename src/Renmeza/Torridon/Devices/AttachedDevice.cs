@@ -81,7 +81,7 @@ namespace Renmeza.Torridon.Devices
                     mConnectionOpen = false;
                 }
             }
-            else if ((mConnectionType == Device_ConnectionType.UsbBoot4550) || (mConnectionType == Device_ConnectionType.UsbBoot87J50))
+            else if (((mConnectionType == Device_ConnectionType.UsbBoot4550) || (mConnectionType == Device_ConnectionType.UsbBoot87J50)) && mUsbComms != null)
             {
                 mUsbComms.Close();
                 mConnectionOpen = false;
@@ -89,6 +89,7 @@ namespace Renmeza.Torridon.Devices
             else if ((mConnectionType == Device_ConnectionType.Terminal || mConnectionType == Device_ConnectionType.TerminalWinUsb) && mTerminalComms != null)
             {
                 mTerminalComms.Close();
+                if (mConnectionType == Device_ConnectionType.TerminalWinUsb) { UsbComms.Close(); }
                 mConnectionOpen = false;
             }
             else if (mConnectionType == Device_ConnectionType.Parent)
@@ -143,6 +144,8 @@ namespace Renmeza.Torridon.Devices
                         }
                         else
                         {
+                            comms.Close();
+                            d.Close();
                             opened = false;
                         }
                     }
@@ -165,6 +168,7 @@ namespace Renmeza.Torridon.Devices
                             }
                             else
                             {
+                                comms.Close();
                                 opened = false;
                             }
                         }
@@ -187,6 +191,7 @@ namespace Renmeza.Torridon.Devices
                             }
                             else
                             {
+                                _telnettest.Close();
                                 opened = false;
                             }
                         }
@@ -208,7 +213,7 @@ namespace Renmeza.Torridon.Devices
                     {
                         mConnectionOpen = true;
                     }
-                    else if(!mParentDevice.OpenConnection())
+                    else if (mParentDevice != null)
                     {
                         if (mParentDevice.OpenConnection())
                         {
@@ -344,6 +349,7 @@ namespace Renmeza.Torridon.Devices
                 // The controller routes the command by the address in angle brackets appended
                 // after it.
                 bool _commRet = mTerminalComms.RunCommand(Command + " <" + Address.ToString() + ">", Timeout, out response);
+                if (!_commRet) { throw new Exception("Command failed to execute"); }
                 if (_commRet && response != null && response.Count > 0)
                 {
                     for (int i = 0; i < response.Count; i++)

@@ -946,14 +946,11 @@ namespace Renmeza.Torridon.Devices
                 // characters, firmware stays null.
                 if (IdentityStr.Length >= 32)
                 {
-                    // The firmware field starts at 15, not 16, so it shares one character with the
-                    // part field. The same one-character overlap applies to the bootloader field
-                    // at 31.
-                    firmware = IdentityStr.Substring(15, 16).Trim(new char[] { '\0', ' ' });
+                    firmware = IdentityStr.Substring(16, 16).Trim(new char[] { '\0', ' ' });
                 }
                 if (IdentityStr.Length >= 48)
                 {
-                    uivParam = IdentityStr.Substring(31, 16).Trim(new char[] { '\0', ' ' });
+                    uivParam = IdentityStr.Substring(32, 16).Trim(new char[] { '\0', ' ' });
                 }
                 //normalize
                 if (devPart != null && devPart.Length > 0 && devPart[0] != 'Q' && devPart != "NOT_PRESENT")
@@ -1115,7 +1112,7 @@ namespace Renmeza.Torridon.Devices
 
                 if (partLength > 0)
                 {
-                    versionString = IdentityStr.Substring(0, 16);
+                    versionString = IdentityStr.Substring(0, partLength);
                     if ((versionString[0] != 0x00) && (versionString.Trim().Length > 0))
                     {
                         int sepPos = versionString.IndexOf(',');
@@ -1161,7 +1158,7 @@ namespace Renmeza.Torridon.Devices
 
                 // Serial number
                 //N.B. if port can read, even if IdentityStr is blank, for more graceful fail.
-                string serial = (IdentityStr.Substring(0, 16)).Trim();
+                string serial = (IdentityStr.Substring(0, Math.Min(IdentityStr.Length, 16))).Trim();
 
                 if ((serial.Length > 0) && (serial[0] != 0x00))
                 {
@@ -1321,9 +1318,7 @@ namespace Renmeza.Torridon.Devices
             }
             catch
             {
-                // After an exception the reference is cleared, so the finally block does not close
-                // it.
-                locSerDev = null;
+                //Failed to get a valid response
             }
             finally
             {

@@ -19,6 +19,8 @@ namespace Renmeza.Torridon.Devices
             // called in any order.
             if (mDevices == null) { SetupDevices(); }
 
+            if (DeviceNumber == null || DeviceNumber == "") { return null; }
+
             //if this has an issue number on (e.g. TER10804-A23) strip it off and return the result without this
             int strip = DeviceNumber.IndexOf('-');
             if (strip != -1) { DeviceNumber = DeviceNumber.Substring(0, strip); }

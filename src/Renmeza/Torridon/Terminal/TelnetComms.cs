@@ -22,12 +22,12 @@ namespace Renmeza.Torridon.Terminal {
 
         public TelnetComms(string Target, int Port) {
             // A literal address is used as given, and any other text is resolved through DNS,
-            // taking the first address returned.
+            // taking the first IPv4 address returned.
             if (!IPAddress.TryParse(Target, out mIpAddr)) {
                 //Failed to parse, so try a DNS lookup
                 IPAddress[] addrs = Dns.GetHostAddresses(Target);
                 if (addrs != null && addrs.Length > 0) {
-                    mIpAddr = addrs[0];
+                    mIpAddr = addrs.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
                 }
             }
 
@@ -288,8 +288,7 @@ namespace Renmeza.Torridon.Terminal {
                 error = true;
             
             } finally {
-                // mTelnetPort.ReadTimeout is touched here even when the port was never opened.
-                mTelnetPort.ReadTimeout = InitialTimeout;
+                if (mTelnetPort != null) mTelnetPort.ReadTimeout = InitialTimeout;
             }
 
             if (!error) {

@@ -65,7 +65,6 @@ namespace Renmeza.Torridon.Terminal {
             if (mUsbDevice.Handle != null) {
                 //As device is shared with other Comms mechanisms, just unlock
                 mUsbDevice.TorridonBin_UnlockUsbMode();
-                mUsbDevice.Close();
             }
         }
 

@@ -464,7 +464,7 @@ namespace TorridonTerminal
                 try
                 {
                     string sClipboardText = Clipboard.GetText(TextDataFormat.Text);
-                    if ((sClipboardText != null) && (sClipboardText.Length > 0))
+                    if (!mTerminalLocked && (mMyDevice != null) && (sClipboardText != null) && (sClipboardText.Length > 0))
                     {
                         // Only the first line of the clipboard is pasted, so a multi-line paste
                         // never sends more than one command.
@@ -725,6 +725,9 @@ namespace TorridonTerminal
             if (sSelector.ShowDialog() == DialogResult.OK)
             {
                 mMyDevice = sSelector.ConnectedDevice;
+                mCurrSerial = mMyDevice.IdentityInfo.SerialNumber;
+                mCurrPart = mMyDevice.IdentityInfo.PartNumber;
+                mDevOnUsb = (mMyDevice.ConnectionType == Device_ConnectionType.TerminalWinUsb);
                 ChangeFont(FontType.System);
                 rtbTerminal.AppendText("\nConnection Open\n");
                 ChangeFont(FontType.Standard);

@@ -176,7 +176,7 @@ namespace TorridonTerminal
             int scroll = VScriptScrollPos;
 
             int startpos = GetLineStartPos(rtbScript, Line);
-            if (startpos == -1) return false;
+            if (startpos == -1) { LockWindowUpdate(System.IntPtr.Zero); return false; }
 
             string fulltext = rtbScript.Lines[Line];
             string text = fulltext.Trim(new char[] { ' ', '\t' });
@@ -359,7 +359,7 @@ namespace TorridonTerminal
                 int numLines = rtbScript.Height / GetScriptLineHeight();
 
                 // Scrolls only once the execute line is beyond what fits in one screen.
-                if (mScriptExecuteLine >= numLines)
+                if (numLines > 0 && mScriptExecuteLine >= numLines)
                     {
                     //The execute point is off screen, scroll to make it near the bottom
                     int firstchar = rtbScript.GetFirstCharIndexFromLine(mScriptExecuteLine - numLines + 2);
@@ -436,6 +436,8 @@ namespace TorridonTerminal
                 }
             catch
                 {
+                mScriptExecuteLine = NewLine;
+                mScriptAutoEdit = false;
                 }
             }
 
@@ -480,9 +482,10 @@ namespace TorridonTerminal
             if (this.InvokeRequired)
                 {
                 // Invoke waits, so the run thread's finally block does not finish before the
-                // buttons and parent are restored.
+                // buttons and parent are restored. It goes through the parent, whose handle is
+                // still there when this window was closed during the run.
                 Void_FuncInvoker_Void del = new Void_FuncInvoker_Void(EndRunMode);
-                this.Invoke(del);
+                mParentForm.Invoke(del);
                 return;
                 }
            
@@ -860,8 +863,8 @@ namespace TorridonTerminal
             {
             if (mDevice.ConnectionType != Device_ConnectionType.Demo)
                 {
-                // Stops once the execute line has moved past the last line.
-                if (mScriptExecuteLine < rtbScript.Lines.Length)
+                // Stops while no line is picked or once the execute line has moved past the last line.
+                if (mScriptExecuteLine >= 0 && mScriptExecuteLine < rtbScript.Lines.Length)
                     {
                     //Get the command text
                     string command = rtbScript.Lines[mScriptExecuteLine].Trim();

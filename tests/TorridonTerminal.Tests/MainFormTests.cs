@@ -187,6 +187,23 @@ namespace TorridonTerminal.Tests
         }
 
         [Fact]
+        public void UsbModuleChosenAfterDisconnectIsSoughtToo()
+        {
+            using (StandIn sModule = new StandIn("--serial", "{dir}/tty", "--usb", "{dir}/usb"))
+                Ui.Run(() =>
+                {
+                    MainForm sMain = Ui.Start(0, sModule.Tty);
+                    Ui.WhenShown<ModuleSelector>(d => Ui.Connect(d, 1, ""));
+                    Ui.Menu(sMain, "cmdDisconnect").PerformClick();
+                    sModule.Control("unplug");
+                    new Thread(() => { Thread.Sleep(1500); sModule.Control("plug"); }).Start();
+                    DeviceChange(sMain);
+                    Assert.EndsWith("\nDevice has been disconnected!\n\nDevice reconnected\n>", Ui.Terminal(sMain));
+                    Ui.Release(sMain);
+                });
+        }
+
+        [Fact]
         public void ExitAndClosingTheWindowEndTheProgram()
         {
             foreach (string sHow in new[] { "exit", "close" })

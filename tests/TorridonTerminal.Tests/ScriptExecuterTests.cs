@@ -11,6 +11,9 @@ namespace TorridonTerminal.Tests
 {
     public class ScriptExecuterTests
     {
+        [System.Runtime.InteropServices.DllImport("USER32.DLL")]
+        static extern bool LockWindowUpdate(IntPtr hWnd);
+
         /// <summary>Handles window messages until Done holds, for at most 20 s.</summary>
         static void PumpUntil(Func<bool> Done)
         {
@@ -112,7 +115,11 @@ namespace TorridonTerminal.Tests
                 Stopwatch sClock = Stopwatch.StartNew();
                 PumpUntil(() => sClock.ElapsedMilliseconds > 1500);
                 Assert.False(sModule.Received("run5 1"));
-                sScript.Dispose();
+                // Closing the window during a run ends the run and gives the main window back
+                sRun.PerformClick();
+                PumpUntil(() => sModule.Received("run6 1"));
+                sScript.Close();
+                PumpUntil(() => sMain.Enabled && !Ui.Field<Thread>(sScript, "mRunThread").IsAlive);
             });
         }
 
@@ -128,19 +135,26 @@ namespace TorridonTerminal.Tests
                     sScript.AppendLogLine(new CommsLogLine(sType, sType.ToString()));
                 Ui.Type(sMain, "volt?\r");
                 Assert.Equal(new[] { "LineComment", "Command", "volt?", "" }, sLines.Lines);
-                // A step the module does not answer
-                PickLine(sScript, 2);
-                sModule.Control("mute");
+                // Stepping before a line is picked, or past the last line, is refused
                 Button sStep = Ui.Field<Button>(sScript, "bStep");
-                sStep.PerformClick();
-                Assert.Equal("Fail: No response from module", sLog.Lines.Last(l => l != ""));
-                // Stepping past the last line is refused
-                sModule.Control("unmute");
-                sStep.PerformClick();
                 string sRefusal = null;
                 Ui.WhenShown<Form>(b => { sRefusal = b.Text; b.Close(); }, f => f.Text == "End of Script!");
                 sStep.PerformClick();
                 Assert.Equal("End of Script!", sRefusal);
+                // A step the module does not answer
+                PickLine(sScript, 2);
+                sModule.Control("mute");
+                sStep.PerformClick();
+                Assert.Equal("Fail: No response from module", sLog.Lines.Last(l => l != ""));
+                sModule.Control("unmute");
+                sStep.PerformClick();
+                sRefusal = null;
+                Ui.WhenShown<Form>(b => { sRefusal = b.Text; b.Close(); }, f => f.Text == "End of Script!");
+                sStep.PerformClick();
+                Assert.Equal("End of Script!", sRefusal);
+                // Moving past the last line leaves no window's drawing locked
+                Assert.True(LockWindowUpdate(sMain.Handle));
+                LockWindowUpdate(IntPtr.Zero);
                 sScript.Dispose();
             });
         }

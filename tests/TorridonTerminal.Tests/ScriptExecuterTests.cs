@@ -123,6 +123,15 @@ namespace TorridonTerminal.Tests
             });
         }
 
+        /// <summary>Clicks Step and gives the title of the refusal it shows.</summary>
+        static string StepRefusal(Button Step)
+        {
+            string sRefusal = null;
+            Ui.WhenShown<Form>(b => { sRefusal = b.Text; b.Close(); }, f => f.Text == "End of Script!");
+            Step.PerformClick();
+            return sRefusal;
+        }
+
         [Fact]
         public void ScriptRecordingAndStepRules()
         {
@@ -137,10 +146,7 @@ namespace TorridonTerminal.Tests
                 Assert.Equal(new[] { "LineComment", "Command", "volt?", "" }, sLines.Lines);
                 // Stepping before a line is picked, or past the last line, is refused
                 Button sStep = Ui.Field<Button>(sScript, "bStep");
-                string sRefusal = null;
-                Ui.WhenShown<Form>(b => { sRefusal = b.Text; b.Close(); }, f => f.Text == "End of Script!");
-                sStep.PerformClick();
-                Assert.Equal("End of Script!", sRefusal);
+                Assert.Equal("End of Script!", StepRefusal(sStep));
                 // A step the module does not answer
                 PickLine(sScript, 2);
                 sModule.Control("mute");
@@ -148,10 +154,7 @@ namespace TorridonTerminal.Tests
                 Assert.Equal("Fail: No response from module", sLog.Lines.Last(l => l != ""));
                 sModule.Control("unmute");
                 sStep.PerformClick();
-                sRefusal = null;
-                Ui.WhenShown<Form>(b => { sRefusal = b.Text; b.Close(); }, f => f.Text == "End of Script!");
-                sStep.PerformClick();
-                Assert.Equal("End of Script!", sRefusal);
+                Assert.Equal("End of Script!", StepRefusal(sStep));
                 // Moving past the last line leaves no window's drawing locked
                 Assert.True(LockWindowUpdate(sMain.Handle));
                 LockWindowUpdate(IntPtr.Zero);

@@ -350,7 +350,7 @@ namespace Renmeza.Torridon.Devices
                 // after it.
                 bool _commRet = mTerminalComms.RunCommand(Command + " <" + Address.ToString() + ">", Timeout, out response);
                 if (!_commRet) { throw new Exception("Command failed to execute"); }
-                if (_commRet && response != null && response.Count > 0)
+                if (response != null && response.Count > 0)
                 {
                     for (int i = 0; i < response.Count; i++)
                     {

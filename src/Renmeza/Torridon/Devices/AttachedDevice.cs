@@ -180,18 +180,18 @@ namespace Renmeza.Torridon.Devices
                     else if (DeviceTarget.DeviceComms == EnumeratedDeviceTarget.CommsType.Telnet)
                     {
                         // Telnet always uses port 23, and DevicePath holds only the host.
-                        TelnetComms _telnettest = new TelnetComms(DeviceTarget.DevicePath, 23);
+                        TelnetComms comms = new TelnetComms(DeviceTarget.DevicePath, 23);
 
-                        if (_telnettest.OpenPort())
+                        if (comms.OpenPort())
                         {
-                            if (_telnettest.CheckComms())
+                            if (comms.CheckComms())
                             {
-                                mTerminalComms = _telnettest;
+                                mTerminalComms = comms;
                                 mConnectionOpen = true;
                             }
                             else
                             {
-                                _telnettest.Close();
+                                comms.Close();
                                 opened = false;
                             }
                         }

@@ -1268,7 +1268,7 @@ namespace Renmeza.Torridon.Devices
         /// <param name="TelnetTargets">The list of targets found</param>
         private void LocateTelnetTargets(string TelnetName, out List<EnumeratedDeviceTarget> TelnetTargets)
         {
-            Torridon.Terminal.TelnetComms locSerDev = null;
+            Torridon.Terminal.TelnetComms locTelnetDev = null;
             List<string> response;
             TelnetTargets = new List<EnumeratedDeviceTarget>();
 
@@ -1277,26 +1277,26 @@ namespace Renmeza.Torridon.Devices
             {
                 // Telnet targets are reached on port 23. The target path is the resolved IP
                 // address, not the name that was given.
-                locSerDev = new Renmeza.Torridon.Terminal.TelnetComms(TelnetName, 23);
-                if (locSerDev == null)
+                locTelnetDev = new Renmeza.Torridon.Terminal.TelnetComms(TelnetName, 23);
+                if (locTelnetDev == null)
                 {
                     return;
                 }
 
-                if (!locSerDev.OpenPort())
+                if (!locTelnetDev.OpenPort())
                 {
                     return;
                 }
 
-                if (locSerDev.CheckComms())
+                if (locTelnetDev.CheckComms())
                 {
-                    if (locSerDev.RunCommand("version", 300, out response))
+                    if (locTelnetDev.RunCommand("version", 300, out response))
                     {
                         //Check for the correct answer
                         if (response[0].Contains("Firmware Version"))
                         {
                             EnumeratedDeviceTarget target = new EnumeratedDeviceTarget();
-                            target.DevicePath = locSerDev.TargetIp.ToString();
+                            target.DevicePath = locTelnetDev.TargetIp.ToString();
                             target.DeviceComms = EnumeratedDeviceTarget.CommsType.Telnet;
                             target.Address = 0;
                             TelnetTargets.Add(target);
@@ -1322,8 +1322,8 @@ namespace Renmeza.Torridon.Devices
             }
             finally
             {
-                if (locSerDev != null)
-                    locSerDev.Close();
+                if (locTelnetDev != null)
+                    locTelnetDev.Close();
             }
         }
 

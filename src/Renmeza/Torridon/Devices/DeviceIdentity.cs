@@ -928,9 +928,9 @@ namespace Renmeza.Torridon.Devices
         {
             string devPart = null;
             string firmware = null;
-            string uivParam = null;
+            string bootloader = null;
             string firmwareVer = "0";
-            string uivParamVer = "0";
+            string bootloaderVer = "0";
 
             try
             {
@@ -950,7 +950,7 @@ namespace Renmeza.Torridon.Devices
                 }
                 if (IdentityStr.Length >= 48)
                 {
-                    uivParam = IdentityStr.Substring(32, 16).Trim(new char[] { '\0', ' ' });
+                    bootloader = IdentityStr.Substring(32, 16).Trim(new char[] { '\0', ' ' });
                 }
                 //normalize
                 if (devPart != null && devPart.Length > 0 && devPart[0] != 'Q' && devPart != "NOT_PRESENT")
@@ -964,21 +964,21 @@ namespace Renmeza.Torridon.Devices
                 {
                     firmware = "QTL" + firmware;
                 }
-                if (uivParam != null && uivParam.Length > 0 && uivParam.Length > 0)
+                if (bootloader != null && bootloader.Length > 0)
                 {
-                    if (uivParam[0] != 'Q')
+                    if (bootloader[0] != 'Q')
                     {
-                        uivParam = "QTL" + uivParam;
+                        bootloader = "QTL" + bootloader;
                     }
                 }
                 else
                 {
-                    uivParam = null;
+                    bootloader = null;
                 }
 
                 int strOffset;
                 string strPart;
-                //Now we read the version numbers from the firmware and parameters.
+                //Now we read the version numbers from the firmware and bootloader.
                 strOffset = firmware.IndexOf(',');
                 if (strOffset != -1)
                 {
@@ -988,20 +988,20 @@ namespace Renmeza.Torridon.Devices
                 }
 
                 //The NOT_PRESENT case is not supported but handle it anyway
-                if ((uivParam != null) && (uivParam.Length > 0))
+                if ((bootloader != null) && (bootloader.Length > 0))
                 {
-                    strOffset = uivParam.IndexOf(',');
+                    strOffset = bootloader.IndexOf(',');
                     if (strOffset != -1)
                     {
-                        strPart = uivParam.Substring(strOffset + 1);
-                        uivParam = uivParam.Substring(0, strOffset);
-                        uivParamVer = strPart;
+                        strPart = bootloader.Substring(strOffset + 1);
+                        bootloader = bootloader.Substring(0, strOffset);
+                        bootloaderVer = strPart;
                     }
                 }
                 else
                 {
-                    uivParam = "NOT_PRESENT";
-                    uivParamVer = "0";
+                    bootloader = "NOT_PRESENT";
+                    bootloaderVer = "0";
                 }
                 // Name and family come from the legacy lookup by part number. Unknown parts get
                 // generic names, so the identity is never left without them.
@@ -1022,8 +1022,8 @@ namespace Renmeza.Torridon.Devices
                 // to parse under a culture that uses a comma separator. Any parse failure returns
                 // false through the catch.
                 Device.IdentityInfo.FirmwareVer = Convert.ToDecimal(firmwareVer);
-                Device.IdentityInfo.BootloaderNumber = uivParam;
-                Device.IdentityInfo.BootloaderVer = Convert.ToDecimal(uivParamVer);
+                Device.IdentityInfo.BootloaderNumber = bootloader;
+                Device.IdentityInfo.BootloaderVer = Convert.ToDecimal(bootloaderVer);
                 // This format carries no FPGA data, so any FPGA entries from an earlier parse are
                 // dropped.
                 Device.IdentityInfo.FpgaNumbers.Clear();

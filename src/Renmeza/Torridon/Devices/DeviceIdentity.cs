@@ -802,7 +802,7 @@ namespace Renmeza.Torridon.Devices
             string[] secondSplit = null;
             string[] thirdSplit = null;
             int codePos = 0;
-            int newLen = 2;
+            int procPos = 2;
 
             try
             {
@@ -813,15 +813,15 @@ namespace Renmeza.Torridon.Devices
                 IdentityStr = IdentityStr.Trim('\n', '\r');
                 firstSplit = new string[3];
                 // The legacy string is "[prefix,]part,PROC=...&FPGA=...&BOOT=...". Everything
-                // after the comma before PROC goes in firstSplit[2], and the part number is taken
-                // from what precedes it.
+                // after the comma before PROC goes in firstSplit[procPos], and the part number is
+                // taken from what precedes it.
                 int thirdPos = IdentityStr.IndexOf(",PROC");
                 if (thirdPos == -1)
                 {
                     return false;
                 }
 
-                firstSplit[2] = IdentityStr.Substring(thirdPos + 1);
+                firstSplit[procPos] = IdentityStr.Substring(thirdPos + 1);
                 secondSplit = IdentityStr.Substring(0, thirdPos).Split(',');
                 // One or two comma-separated items are allowed before PROC, and the part number is
                 // the last of them. More than two is rejected.
@@ -854,7 +854,7 @@ namespace Renmeza.Torridon.Devices
                 Device.IdentityInfo.FpgaNumbers.Clear();
                 // After this point, firstSplit is reused to hold each "key=value" pair, and
                 // codePos is reused as a comma index.
-                thirdSplit = firstSplit[newLen].Split('&');
+                thirdSplit = firstSplit[procPos].Split('&');
                 foreach (string res in thirdSplit)
                 {
                     firstSplit = res.Split('=');

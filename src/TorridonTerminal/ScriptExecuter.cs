@@ -692,9 +692,8 @@ namespace TorridonTerminal
                     Thread.Sleep(500);
                     }
                 }
-            catch(System.Threading.ThreadAbortException exp)
+            catch(System.Threading.ThreadAbortException)
                 {
-                string msg = exp.Message;
                 }
             catch
                 {

@@ -467,7 +467,6 @@ namespace Renmeza.Torridon.Devices
             byte[] sndData = new byte[Device.MaxOutPacketSize];
             byte[] rcvData = null;
             bool success = false;
-            bool foundFF = false;
 
             //Set the return values
             IdentityStr = null;
@@ -503,7 +502,7 @@ namespace Renmeza.Torridon.Devices
                     IdentityStr = IdentityStr.Trim(new char[] { ' ', '\0' });
                     // The identity string is never null once SendCommand succeeds; it is either
                     // the trimmed reply or the placeholder.
-                    if ((IdentityStr.Length == 0) || foundFF)
+                    if (IdentityStr.Length == 0)
                     {
                         // An empty identity is replaced by a fixed 48-character placeholder, so
                         // ParseStandardUsbBootIdn can always take its three 16-character fields.
